@@ -85,7 +85,7 @@ namespace syntax.ObjectFx.ObjectActivator
             {
                 // Exceptions from the factory are logged with class and method name and then
                 // rethrown unchanged; every public entry point follows the same pattern.
-                return GenericCachedInstanceFactory<TypeToIgnore, TypeToIgnore, TypeToIgnore>.CreateInstance(type);
+                return GenericCachedInstanceFactory<TypeToIgnore, TypeToIgnore, TypeToIgnore>.CreateInstance(type, null, null, null);
             }
             catch (Exception ex)
             {
@@ -102,7 +102,7 @@ namespace syntax.ObjectFx.ObjectActivator
         {
             try
             {
-                return GenericCachedInstanceFactory<TArg1, TypeToIgnore, TypeToIgnore>.CreateInstance(type, arg1);
+                return GenericCachedInstanceFactory<TArg1, TypeToIgnore, TypeToIgnore>.CreateInstance(type, arg1, null, null);
             }
             catch (Exception ex)
             {
@@ -114,7 +114,7 @@ namespace syntax.ObjectFx.ObjectActivator
         {
             try
             {
-                return GenericCachedInstanceFactory<TArg1, TArg2, TypeToIgnore>.CreateInstance(type, arg1, arg2);
+                return GenericCachedInstanceFactory<TArg1, TArg2, TypeToIgnore>.CreateInstance(type, arg1, arg2, null);
             }
             catch (Exception ex)
             {
@@ -158,12 +158,12 @@ namespace syntax.ObjectFx.ObjectActivator
         }
 
         /// <summary>
-        /// Uses the full name with its namespace as the name part, so the key is "Plugins.A.B.Foo"
-        /// for type A.B.Foo, while registrations store entries under the short name.
+        /// Uses the short name without its namespace as the name part, so the key is "Plugins.Foo"
+        /// for type A.B.Foo, as registrations store entries under the short name.
         /// </summary>
         public Type GetRegisteredType(string keyPrefix, Type instanceType)
         {
-            var typeName = instanceType.FullName;
+            var typeName = instanceType.Name;
             return GetRegisteredType(keyPrefix, typeName);
         }
 
@@ -207,7 +207,7 @@ namespace syntax.ObjectFx.ObjectActivator
                     "---");
 
             Type type = null;
-            string assemblyName = assembly.GetName().Name;
+            string assemblyName = Path.GetFileName(assembly.Location);
             try
             {
                 // A fully qualified name is cut to the text after its last dot, so "A.B.Foo" with
@@ -233,7 +233,7 @@ namespace syntax.ObjectFx.ObjectActivator
                             if (config == null)
                             {
                                 config = new CachedInstanceActivatorConfiguration(
-                                    CachedInstanceActivatorType.Default
+                                    CachedInstanceActivatorType.Static
                                     , null
                                     , false
                                     , new List<AssemblyToRegister>() {
@@ -374,7 +374,7 @@ namespace syntax.ObjectFx.ObjectActivator
                                 if (config == null)
                                 {
                                     config = new CachedInstanceActivatorConfiguration(
-                                        CachedInstanceActivatorType.Default
+                                        CachedInstanceActivatorType.Static
                                         , null
                                         , false
                                         , new List<AssemblyToRegister>() { 
@@ -476,7 +476,7 @@ namespace syntax.ObjectFx.ObjectActivator
                 for (int i = 0; i < 3; i++)
                 {
                     if (args.Length > 3 || args.Length > i && args[i] == null)
-                        return Activator.CreateInstance(type, args);                    
+                        return System.Activator.CreateInstance(type, args);                    
                 }
 
                 // Missing slots become null and are later converted to TypeToIgnore-typed
@@ -526,7 +526,7 @@ namespace syntax.ObjectFx.ObjectActivator
             for (var i = 1; i < 4; i++)
                 miParamaters.Add(Expression.Convert(mParameters[i], parameters[i]));
 
-            var body = Expression.Call(gmi, miParamaters);
+            var body = Expression.Call(Expression.Constant(this), gmi, miParamaters);
             var @delegate = Expression.Lambda<CreateDelegate>(body, mParameters).Compile();
 
             // The delegate is returned even when another thread stored one first, since both do
@@ -706,12 +706,12 @@ namespace syntax.ObjectFx.ObjectActivator
                                     // selection.
                                     var includedImplementations = typeToRegister.IncludedImplementations.Select(implementedType => implementedType.Name).ToArray();
 
-                                    // Filter mode requires every listed interface, while the other
+                                    // PerImplementedInterfaces mode requires every listed interface, while the other
                                     // mode requires the type's own short name to be in the list.
                                     // In both modes the type's interface and abstract flags must
                                     // equal the entry's.
                                     var registerableTypes = exportedTypes.Where(type =>
-                                         ((typeToRegister.ImplementationCheckMode == ImplementationCheckMode.Filter) ? HasAllInterfaces(type, includedImplementations) : includedImplementations.Contains(type.Name))
+                                         ((typeToRegister.ImplementationCheckMode == TypeImplementationCheckMode.PerImplementedInterfaces) ? HasAllInterfaces(type, includedImplementations) : includedImplementations.Contains(type.Name))
                                             && type.IsInterface.Equals(typeToRegister.IsInterface)
                                             && type.IsAbstract.Equals(typeToRegister.IsAbstract)).ToList();
 
@@ -796,7 +796,7 @@ namespace syntax.ObjectFx.ObjectActivator
             return false;
         }
         /// <summary>
-        /// An empty or null list returns false, so a Filter entry with no included names registers
+        /// An empty or null list returns false, so a PerImplementedInterfaces entry with no included names registers
         /// nothing. For ["IA", "IB"], a type implementing only IA matches 1 of 2 and is rejected.
         /// </summary>
         private bool HasAllInterfaces(Type type, string[] typeNames)

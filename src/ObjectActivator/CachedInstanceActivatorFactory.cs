@@ -159,9 +159,9 @@ public static class CachedInstanceActivatorFactory
 
     public static Type? GetRegisteredType(string keyPrefix, Type instanceType)
     {
-        // The namespace-qualified full name is appended to the prefix unchanged, so the lookup key
-        // contains the namespace.
-        var implementationTypeName = instanceType.FullName;
+        // The short name without the namespace is appended to the prefix, matching the key that
+        // registration stores.
+        var implementationTypeName = instanceType.Name;
 
         return GetRegisteredType(keyPrefix, implementationTypeName);
     }
@@ -210,7 +210,7 @@ public static class CachedInstanceActivatorFactory
                 MethodBase.GetCurrentMethod()?.Name, "---");
         }
         Type? instanceType = null;
-        string? assemblyName = assembly.GetName().Name;
+        string? assemblyName = Path.GetFileName(assembly.Location);
         try
         {
             // For a fully qualified name only the part after the last dot is used: prefix "Svc"
@@ -230,11 +230,11 @@ public static class CachedInstanceActivatorFactory
                     if (!TypeCache.IsInitialized || ((AutoConfigMode == AutoConfigurationMode.ConfigureAsNeeded) && !FailedTypes.Contains(typeName)))
                     {
                         // With no configuration given, one is built that lists only this
-                        // assembly's simple name and this type, filtered by the interface name
+                        // assembly's file name and this type, filtered by the interface name
                         // when there is one. An existing configuration is extended with the same
                         // entry instead.
                         if (config == null)
-                            config = new CachedInstanceActivatorConfiguration(CachedInstanceActivatorType.DependencyInjection, null, false,
+                            config = new CachedInstanceActivatorConfiguration(CachedInstanceActivatorType.Instance, null, false,
                                 new List<AssemblyToRegister> { new AssemblyToRegister { AssemblyNames = new string[] { assemblyName }, TypesToRegister = new TypeToRegister[] { new TypeToRegister { Name = typeName, RegistryKeyPrefix = keyPrefix, IncludedImplementations = string.IsNullOrEmpty(implementedInterfaceName) ? null : new TypeImplementationProperties[] { new TypeImplementationProperties { Name = implementedInterfaceName } } } } } });
                         else
                             config.UpdateCacheConfigurationRegistry(assemblyName, keyPrefix, typeName, implementedInterfaceName);
@@ -359,7 +359,7 @@ public static class CachedInstanceActivatorFactory
                         {
                             Log.Information("{Class}::{Method}: Registration for type \"{TypeName}\" not found... trying to auto-register types", MethodBase.GetCurrentMethod()?.DeclaringType?.Name, MethodBase.GetCurrentMethod()?.Name, typeName);
                             if (config == null)
-                                config = new CachedInstanceActivatorConfiguration(CachedInstanceActivatorType.DependencyInjection, null, false,
+                                config = new CachedInstanceActivatorConfiguration(CachedInstanceActivatorType.Instance, null, false,
                                     new List<AssemblyToRegister> { new AssemblyToRegister { AssemblyNames = new string[] { assemblyName }, TypesToRegister = new TypeToRegister[] { new TypeToRegister { Name = typeName, RegistryKeyPrefix = keyPrefix, IncludedImplementations = string.IsNullOrEmpty(implementedInterfaceName) ? null : new TypeImplementationProperties[] { new TypeImplementationProperties { Name = implementedInterfaceName } } } } } });
                             else
                                 config.UpdateCacheConfigurationRegistry(assemblyName, keyPrefix, typeName, implementedInterfaceName);
@@ -439,7 +439,7 @@ public static class CachedInstanceActivatorFactory
             }
             if (args.Length > 3 || (args.Length != 0 && args[0] == null) || (args.Length > 1 && args[1] == null) || (args.Length > 2 && args[2] == null))
             {
-                return Activator.CreateInstance(type, args);
+                return System.Activator.CreateInstance(type, args);
             }
             // Missing slots stay null and are keyed as TypeToIgnore. For args {"abc", 5} the key
             // is (type, String, Int32, TypeToIgnore), and the delegate calls
@@ -666,15 +666,15 @@ public static class CachedInstanceActivatorFactory
                                 // IncludedImplementations is read without a null check, so an
                                 // entry that lacks it throws here and the catch below rethrows.
                                 var includedImplementations = typeToRegister.IncludedImplementations.Select(implementedType => implementedType.Name).ToArray();
-                                // In HasAllListedInterfaces mode a type must implement every
+                                // In PerImplementedInterfaces mode a type must implement every
                                 // listed interface name; in any other mode its own short Name must
                                 // be in the list. With ["IRepo","IAudit"], class SqlRepo : IRepo,
                                 // IAudit matches only in the first mode. IsInterface and
                                 // IsAbstract must also equal the entry's flags.
                                 var types = allTypes.Where(type =>
-                                    ((typeToRegister.ImplementationCheckMode == ImplementationCheckMode.HasAllListedInterfaces && HasAllInterfaces(type,
+                                    ((typeToRegister.ImplementationCheckMode == TypeImplementationCheckMode.PerImplementedInterfaces && HasAllInterfaces(type,
                                          includedImplementations)) ||
-                                     (typeToRegister.ImplementationCheckMode != ImplementationCheckMode.HasAllListedInterfaces && includedImplementations.Contains(type.Name))) &&
+                                     (typeToRegister.ImplementationCheckMode != TypeImplementationCheckMode.PerImplementedInterfaces && includedImplementations.Contains(type.Name))) &&
                                     type.IsInterface.Equals(typeToRegister.IsInterface) && type.IsAbstract.Equals(typeToRegister.IsAbstract)).ToList();
 
                                 // Remove any types that are explicitly excluded:
@@ -762,7 +762,7 @@ public static class CachedInstanceActivatorFactory
     }
 
     /// <summary>
-    /// A null or empty list gives false, so HasAllListedInterfaces with no names matches nothing.
+    /// A null or empty list gives false, so PerImplementedInterfaces with no names matches nothing.
     /// With ["IA","IB"], a type implementing only IA counts 1 of 2 and fails.
     /// </summary>
     private static bool HasAllInterfaces(Type type, string[] typeNames)
