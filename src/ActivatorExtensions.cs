@@ -14,9 +14,9 @@ namespace syntax.ObjectFx
             var task = (Task) @this.Invoke(target, parameters);
             await task.ConfigureAwait(false);
             // Result is read through reflection because the task's generic type is only known at
-            // runtime.
+            // runtime; a plain Task has no Result and gives null.
             var resultProperty = task.GetType().GetProperty("Result");
-            return resultProperty.GetValue(task);
+            return resultProperty?.GetValue(task);
         }
     }
 }

@@ -29,7 +29,7 @@ namespace syntax.ObjectFx
                 }
             }
 
-            return (T)Convert.ChangeType(obj, typeof(T));
+            return obj is T target ? target : (T)Convert.ChangeType(obj, typeof(T));
         }
 
         public static T ToObject<T>(this IDictionary<string, object> source)

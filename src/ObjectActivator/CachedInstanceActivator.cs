@@ -703,15 +703,17 @@ namespace syntax.ObjectFx.ObjectActivator
                                 {
                                     // Only the names of the included implementations are compared;
                                     // their own interface and abstract flags play no part in
-                                    // selection.
-                                    var includedImplementations = typeToRegister.IncludedImplementations.Select(implementedType => implementedType.Name).ToArray();
+                                    // selection. An entry without them, as on-demand registration
+                                    // builds it when no interface is given, matches the short form
+                                    // of its own Name as a class name.
+                                    var includedImplementations = typeToRegister.IncludedImplementations?.Select(implementedType => implementedType.Name).ToArray() ?? new[] { typeToRegister.Name?.Substring(typeToRegister.Name.LastIndexOf(".") + 1) };
 
                                     // PerImplementedInterfaces mode requires every listed interface, while the other
                                     // mode requires the type's own short name to be in the list.
                                     // In both modes the type's interface and abstract flags must
                                     // equal the entry's.
                                     var registerableTypes = exportedTypes.Where(type =>
-                                         ((typeToRegister.ImplementationCheckMode == TypeImplementationCheckMode.PerImplementedInterfaces) ? HasAllInterfaces(type, includedImplementations) : includedImplementations.Contains(type.Name))
+                                         ((typeToRegister.ImplementationCheckMode == TypeImplementationCheckMode.PerImplementedInterfaces && typeToRegister.IncludedImplementations != null) ? HasAllInterfaces(type, includedImplementations) : includedImplementations.Contains(type.Name))
                                             && type.IsInterface.Equals(typeToRegister.IsInterface)
                                             && type.IsAbstract.Equals(typeToRegister.IsAbstract)).ToList();
 
@@ -766,12 +768,10 @@ namespace syntax.ObjectFx.ObjectActivator
 
             }
 
-            // Throws when assemblies were configured but nothing was registered, or when the cache
-            // size differs from this run's count. For example, two types sharing a short name
-            // under one prefix count 2 while the cache gains 1, and entries cached earlier also
-            // make the numbers differ.
-            if (((assembliesToRegister ?? new List<AssemblyToRegister>()).Any() && registeredTypeCount == 0)
-                || TypeCache.Count != registeredTypeCount)
+            // Throws when assemblies were configured but nothing was registered. The cache size
+            // may differ from this run's count: two types sharing a short name under one prefix
+            // count 2 while the cache gains 1, and entries cached earlier add to the cache.
+            if ((assembliesToRegister ?? new List<AssemblyToRegister>()).Any() && registeredTypeCount == 0)
                 throw new Exception($"Instance activator config not initialized! TypeCache: {TypeCache.Count}.");
 
         }

@@ -109,7 +109,7 @@ namespace syntax.ObjectFx.ObjectActivator
 
             foreach (var assemblyToRegister in foundAssemblyToRegister)
             {
-                var foundTypeToRegister = assemblyToRegister.TypesToRegister.FirstOrDefault(x => x.Name.Equals(typeName));
+                var foundTypeToRegister = assemblyToRegister.TypesToRegister.FirstOrDefault(x => typeName.Equals(x.Name));
                 if (foundTypeToRegister == null)
                 {
                     // The type arrays have a fixed length, so adding a type builds a new array and
@@ -126,9 +126,9 @@ namespace syntax.ObjectFx.ObjectActivator
                 }
 
                 // When IncludedImplementations is null, the null-conditional yields null and the
-                // interface is added to a fresh array.
+                // interface is added to a fresh array; a null or empty interface adds nothing.
                 var foundImplementation = foundTypeToRegister.IncludedImplementations?.FirstOrDefault(x => x.Name.Equals(implementedInterfaceName));
-                if (foundImplementation == null)
+                if (foundImplementation == null && !string.IsNullOrEmpty(implementedInterfaceName))
                 {
                     foundTypeToRegister.IncludedImplementations = (foundTypeToRegister.IncludedImplementations ?? Array.Empty<TypeImplementationProperties>()).Concat(new[] { new TypeImplementationProperties {Name = implementedInterfaceName} }).ToArray();
                 }

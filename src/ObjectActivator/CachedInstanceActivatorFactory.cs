@@ -663,18 +663,19 @@ public static class CachedInstanceActivatorFactory
                             var typeToRegister = typesToRegister[i];
                             try
                             {
-                                // IncludedImplementations is read without a null check, so an
-                                // entry that lacks it throws here and the catch below rethrows.
-                                var includedImplementations = typeToRegister.IncludedImplementations.Select(implementedType => implementedType.Name).ToArray();
+                                // An entry without IncludedImplementations, as on-demand
+                                // registration builds it when no interface is given, matches the
+                                // short form of its own Name as a class name.
+                                var includedImplementations = typeToRegister.IncludedImplementations?.Select(implementedType => implementedType.Name).ToArray() ?? new[] { typeToRegister.Name?.Substring(typeToRegister.Name.LastIndexOf(".") + 1) };
                                 // In PerImplementedInterfaces mode a type must implement every
                                 // listed interface name; in any other mode its own short Name must
                                 // be in the list. With ["IRepo","IAudit"], class SqlRepo : IRepo,
                                 // IAudit matches only in the first mode. IsInterface and
                                 // IsAbstract must also equal the entry's flags.
                                 var types = allTypes.Where(type =>
-                                    ((typeToRegister.ImplementationCheckMode == TypeImplementationCheckMode.PerImplementedInterfaces && HasAllInterfaces(type,
+                                    ((typeToRegister.ImplementationCheckMode == TypeImplementationCheckMode.PerImplementedInterfaces && typeToRegister.IncludedImplementations != null && HasAllInterfaces(type,
                                          includedImplementations)) ||
-                                     (typeToRegister.ImplementationCheckMode != TypeImplementationCheckMode.PerImplementedInterfaces && includedImplementations.Contains(type.Name))) &&
+                                     ((typeToRegister.ImplementationCheckMode != TypeImplementationCheckMode.PerImplementedInterfaces || typeToRegister.IncludedImplementations == null) && includedImplementations.Contains(type.Name))) &&
                                     type.IsInterface.Equals(typeToRegister.IsInterface) && type.IsAbstract.Equals(typeToRegister.IsAbstract)).ToList();
 
                                 // Remove any types that are explicitly excluded:
@@ -725,11 +726,10 @@ public static class CachedInstanceActivatorFactory
                 }
             }
 
-        // Throws when a non-empty assembly list registered nothing, or when the cache size differs
-        // from the number counted in this call. Three counted and three cached passes; zero
-        // counted with a non-empty list throws.
-        if (((assembliesToRegister ?? new List<AssemblyToRegister>()).Any() && registeredTypeCount == 0) ||
-            TypeCache.Count != registeredTypeCount)
+        // Throws when a non-empty assembly list registered nothing. Types cached by an earlier
+        // pass, or two types sharing one key, make the cache size differ from the number counted
+        // in this call, so that is no failure.
+        if ((assembliesToRegister ?? new List<AssemblyToRegister>()).Any() && registeredTypeCount == 0)
         {
             var msg = $"Instance activator config not initialized! TypeCache: {TypeCache.Count}."; 
             throw new Exception(msg);

@@ -52,7 +52,7 @@ namespace syntax.ObjectFx.ObjectActivator
             // three, so <string, TypeToIgnore, TypeToIgnore> passes just the string.
             List<ParameterExpression> ctorParamArgs = paramExpressions.Take(paramTypes.Count).ToList();
             Func<TArg1, TArg2, TArg3, Object> func = Expression.Lambda<Func<TArg1, TArg2, TArg3, object>>
-            (Expression.New(ctor, ctorParamArgs), paramExpressions).Compile();
+            (Expression.Convert(Expression.New(ctor, ctorParamArgs), typeof(object)), paramExpressions).Compile();
 
             // If another thread cached this type first, TryAdd keeps that delegate and this call
             // still returns its own.

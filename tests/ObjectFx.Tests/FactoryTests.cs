@@ -15,6 +15,7 @@ public class FactoryTests
         config.UpdateCacheConfigurationRegistry("a.dll", "P", "T", "IA");
         config.UpdateCacheConfigurationRegistry("a.dll", "P", "T", "IB");
         config.UpdateCacheConfigurationRegistry("a.dll", "P", "U", null);
+        config.UpdateCacheConfigurationRegistry("a.dll", "P", "U", null);
         config.UpdateCacheConfigurationRegistry("b.dll", "P", "T", null);
 
         Assert.Equal(new[] { "a.dll", "b.dll" }, config.TypeActivationDefinitions.SelectMany(d => d.AssemblyNames));
@@ -22,6 +23,10 @@ public class FactoryTests
         Assert.Equal(new[] { "T", "U" }, types.Select(t => t.Name));
         Assert.Equal(new[] { "IA", "IB" }, types[0].IncludedImplementations.Select(i => i.Name));
         Assert.Null(types[1].IncludedImplementations);
+
+        var unnamed = Plugins.Config(CachedInstanceActivatorType.Instance);
+        unnamed.UpdateCacheConfigurationRegistry(System.IO.Path.GetFileName(Plugins.File), "Q", "Bye", "IFarewell");
+        Assert.Equal("Bye", unnamed.TypeActivationDefinitions[0].TypesToRegister.Last().Name);
     }
 
     [Fact]

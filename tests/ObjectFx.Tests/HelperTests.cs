@@ -69,6 +69,7 @@ public class HelperTests
 
         Assert.Equal(("ann", 30), (filled.Name, filled.Age));
         Assert.Equal(("ann", 30), (created.Name, created.Age));
+        Assert.Equal("ann", ObjectConversionExtensions.ObjectFromDictionary<Person>(values, new Employee()).Name);
         Assert.Equal(new Dictionary<string, object> { ["Role"] = "dev" }, new Employee { Name = "ann", Role = "dev" }.AsDictionary());
     }
 
@@ -95,6 +96,7 @@ public class HelperTests
     public async Task AwaitsReflectedMethod()
     {
         Assert.Equal(42, await typeof(HelperTests).GetMethod(nameof(Twice)).InvokeAsync(null, 21));
+        Assert.Null(await typeof(Task).GetMethod(nameof(Task.Delay), new[] { typeof(int) }).InvokeAsync(null, 1));
     }
 
     [Fact]

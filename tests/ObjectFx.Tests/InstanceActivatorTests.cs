@@ -84,10 +84,23 @@ public class InstanceActivatorTests
         Assert.IsType<Bye>(fresh.CreateInstanceByTypeName("Q", "Bye", false, null, null, null));
 
         Assert.IsType<Bye>(new CachedInstanceActivator().CreateInstanceByTypeName("Q", "Bye", false, null, Plugins.File, "IFarewell"));
+        Assert.IsType<Bye>(new CachedInstanceActivator().CreateInstanceByTypeName("Q", "Bye", false, null, Plugins.File, null));
 
         var configured = Configured();
         Assert.IsType<Bye>(configured.CreateInstanceByTypeName("Q", "Bye", false, null, Plugins.File, "IFarewell"));
         Assert.Equal(typeof(Later), configured.RegisterType("R", "Later", false, "IFarewell", Plugins.File, null));
+    }
+
+    [Fact]
+    public void OnDemandPassRegistersBesideCachedTypesAndSharedShortNames()
+    {
+        var config = Plugins.Config(CachedInstanceActivatorType.Instance);
+        config.AutoConfigurationMode = AutoConfigurationMode.ConfigureAsNeeded;
+        var activator = new CachedInstanceActivator();
+        activator.AutoConfigureTypes(config);
+
+        Assert.IsType<Bye>(activator.CreateInstanceByTypeName("Q", "Bye", false, null, Plugins.File, "IFarewell"));
+        Assert.Equal("Echo", new CachedInstanceActivator().RegisterType("E", "Echo", false, "IEcho", Plugins.File, null).Name);
     }
 
     [Fact]
@@ -119,6 +132,7 @@ public class InstanceActivatorTests
         Assert.Equal(new object[] { "ann" }, Args(activator.CreateInstance(typeof(Hello), "ann")));
         Assert.Equal(new object[] { "ann", 2 }, Args(activator.CreateInstance(typeof(Hello), "ann", 2)));
         Assert.Equal(new object[] { "ann", 2, true }, Args(activator.CreateInstance(typeof(Hello), "ann", 2, true)));
+        Assert.Equal(3, ((Mark)activator.CreateInstance(typeof(Mark), 3)).Value);
     }
 
     [Fact]

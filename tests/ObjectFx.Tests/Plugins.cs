@@ -22,6 +22,14 @@ namespace Plug
     public abstract class GreeterBase : IGreeter { }
     public class Bye : IFarewell { }
     public class Later : IFarewell { }
+    public interface IEcho { }
+    public class Echo : IEcho { }
+
+    public struct Mark
+    {
+        public int Value { get; }
+        public Mark(int value) => Value = value;
+    }
 
     public static class Plugins
     {
@@ -57,4 +65,10 @@ namespace Plug
             ["Greet.Hello"] = typeof(Hello), ["Base.GreeterBase"] = typeof(GreeterBase), ["Named.Bye"] = typeof(Bye),
         };
     }
+}
+
+namespace Plug.Twin
+{
+    /// <summary>Shares its short name with Plug.Echo, so both map to one key.</summary>
+    public class Echo : IEcho { }
 }

@@ -84,9 +84,23 @@ public class StaticActivatorTests : IClassFixture<StaticFactoryFixture>
         Assert.IsType<Bye>(Call(fresh, "CreateInstanceByTypeName", "Q", "Bye", false, null, null, null, new object[0]));
 
         Assert.IsType<Bye>(Call(FreshFactory(), "CreateInstanceByTypeName", "Q", "Bye", false, null, Plugins.File, "IFarewell", new object[0]));
+        Assert.IsType<Bye>(Call(FreshFactory(), "CreateInstanceByTypeName", "Q", "Bye", false, null, Plugins.File, null, new object[0]));
 
         Assert.IsType<Bye>(CachedInstanceActivatorFactory.CreateInstanceByTypeName("Q", "Bye", false, null, Plugins.File, "IFarewell"));
         Assert.Equal(typeof(Later), CachedInstanceActivatorFactory.RegisterType("R", "Later", false, "IFarewell", Plugins.File, null));
+    }
+
+    [Fact]
+    public void OnDemandPassRegistersBesideCachedTypesAndSharedShortNames()
+    {
+        var factory = FreshFactory();
+        dynamic config = System.Activator.CreateInstance(factory.Assembly.GetType(typeof(CachedInstanceActivatorConfiguration).FullName));
+        config.UpdateCacheConfigurationRegistry(System.IO.Path.GetFileName(Plugins.File), "Greet", "Hello", "IGreeter");
+        config.AutoConfigurationMode = (dynamic)Enum.ToObject(factory.Assembly.GetType(typeof(AutoConfigurationMode).FullName), AutoConfigurationMode.ConfigureAsNeeded);
+        Call(factory, "AutoConfigureTypes", new object[] { config });
+
+        Assert.IsType<Bye>(Call(factory, "CreateInstanceByTypeName", "Q", "Bye", false, null, Plugins.File, "IFarewell", new object[0]));
+        Assert.Equal("Echo", ((Type)Call(FreshFactory(), "RegisterType", "E", "Echo", false, "IEcho", Plugins.File, null)).Name);
     }
 
     [Fact]
