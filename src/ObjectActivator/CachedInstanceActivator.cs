@@ -616,7 +616,7 @@ namespace syntax.ObjectFx.ObjectActivator
                 // Binds the InstanceActivatorCache section; when that section is absent the
                 // configuration stays null and nothing is scanned.
                 if (config == null)
-                    config = GetConfiguration(configurationDirectory)?.GetSection("InstanceActivatorCache")?.Get<CachedInstanceActivatorConfiguration>();
+                    config = GetConfiguration(configurationDirectory)?.GetSection(CachedInstanceActivatorConfiguration.ConfigurationSection)?.Get<CachedInstanceActivatorConfiguration>();
 
                 // The ??= operator keeps the first non-null value, so a configuration passed later
                 // cannot change the mode once it is set.

@@ -583,7 +583,7 @@ public static class CachedInstanceActivatorFactory
             // With no configuration passed in, the InstanceActivatorCache section is bound. If
             // that section is missing, config stays null and the assembly list below is treated as
             // empty.
-            config ??= GetConfiguration(configurationDirectory)?.GetSection("InstanceActivatorCache")?.Get<CachedInstanceActivatorConfiguration>();
+            config ??= GetConfiguration(configurationDirectory)?.GetSection(CachedInstanceActivatorConfiguration.ConfigurationSection)?.Get<CachedInstanceActivatorConfiguration>();
             AutoConfigure = (AutoConfigure != null) ? AutoConfigure : config?.AutoConfigure;
             AutoConfigMode = (AutoConfigMode != null) ? AutoConfigMode : config?.AutoConfigurationMode;
             
