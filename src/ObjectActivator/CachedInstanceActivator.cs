@@ -504,30 +504,30 @@ namespace syntax.ObjectFx.ObjectActivator
         /// </summary>
         private CreateDelegate CacheFunc(Tuple<Type, Type, Type, Type> key)
         {
-            Type[] parameters = { key.Item1, key.Item2, key.Item3, key.Item4 };
+            Type[] argTypes = { key.Item1, key.Item2, key.Item3, key.Item4 };
 
             // Picks the one public CreateInstance with four parameters, that is the three-argument
             // generic overload, and closes it over the key's argument types; Single throws if that
             // overload is not unique.
             var gmi = typeof(CachedInstanceActivator).GetMethods().Where(m => m.Name == "CreateInstance").Where(m => m.GetParameters().Count() == 4).Single().MakeGenericMethod(key.Item2, key.Item3, key.Item4);
 
-            var mParameters = new List<ParameterExpression>() { Expression.Parameter(typeof(Type)) };
+            var parameters = new List<ParameterExpression>() { Expression.Parameter(typeof(Type)) };
 
             for (var i = 0; i < 3; i++)
-                mParameters.Add(Expression.Parameter(typeof(object)));
+                parameters.Add(Expression.Parameter(typeof(object)));
 
-            var miParamaters = new List<Expression>
+            var arguments = new List<Expression>
             {
-                mParameters[0]
+                parameters[0]
             };
 
             // Index 0 is the Type parameter and is passed through unchanged; indexes 1 to 3 are
             // unboxed or cast to the runtime types recorded in the key.
             for (var i = 1; i < 4; i++)
-                miParamaters.Add(Expression.Convert(mParameters[i], parameters[i]));
+                arguments.Add(Expression.Convert(parameters[i], argTypes[i]));
 
-            var body = Expression.Call(Expression.Constant(this), gmi, miParamaters);
-            var @delegate = Expression.Lambda<CreateDelegate>(body, mParameters).Compile();
+            var body = Expression.Call(Expression.Constant(this), gmi, arguments);
+            var @delegate = Expression.Lambda<CreateDelegate>(body, parameters).Compile();
 
             // The delegate is returned even when another thread stored one first, since both do
             // the same work.
