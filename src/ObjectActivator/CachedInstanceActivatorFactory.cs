@@ -414,14 +414,14 @@ public static class CachedInstanceActivatorFactory
     public static object? CreateInstanceByType(Type instanceType, string keyPrefix, CachedInstanceActivatorConfiguration? config, params object[] args)
     {
         var implementationTypeName = instanceType.FullName;
-        string implementationInterfaceName = string.Empty;
-        string? assemblyName = null;
+        string? implementationInterfaceName = null;
+        string assemblyName = string.Empty;
         // The full name is marked as fully qualified, so the lookup key is built from the part
         // after its last dot.
         bool isTypeNameFullyQualified = true;
 
         return
-            CreateInstanceByTypeName(keyPrefix, implementationTypeName, isTypeNameFullyQualified, config, implementationInterfaceName, assemblyName, args);
+            CreateInstanceByTypeName(keyPrefix, implementationTypeName, isTypeNameFullyQualified, config, assemblyName, implementationInterfaceName, args);
     }
 
     /// <summary>
