@@ -141,11 +141,10 @@ public static class CachedInstanceActivatorFactory
     {
         try
         {
-            string dictKey = string.Empty;
             // A dot is added after a non-empty prefix unless it already ends in one: ("Svc",
             // "Foo") and ("Svc.", "Foo") both give "Svc.Foo", while ("", "Foo") gives "Foo". The
             // type name is used as given, without shortening.
-            dictKey = (((string.IsNullOrEmpty(keyPrefix) || keyPrefix.EndsWith(".")) ? keyPrefix : $"{keyPrefix}.")) + typeName;
+            string dictKey = (((string.IsNullOrEmpty(keyPrefix) || keyPrefix.EndsWith(".")) ? keyPrefix : $"{keyPrefix}.")) + typeName;
             TypeCache.TryGetValue(dictKey, out Type? instanceType);
 
             return instanceType;
