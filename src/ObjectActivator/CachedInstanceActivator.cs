@@ -678,16 +678,16 @@ namespace syntax.ObjectFx.ObjectActivator
 
                         if (assembly != null)
                         {
-                            IList<Type> exportedTypes = new List<Type>();
+                            IList<Type> allTypes = new List<Type>();
                             try
                             {
-                                exportedTypes = assembly.GetTypes().ToList();
+                                allTypes = assembly.GetTypes().ToList();
                             }
                             catch (ReflectionTypeLoadException e)
                             {
                                 // Keeps the types that did load, so one broken dependency does not
                                 // hide the rest of the assembly.
-                                exportedTypes = e.Types.Where(t => t != null).ToList();
+                                allTypes = e.Types.Where(t => t != null).ToList();
                             }
                             catch (Exception e)
                             {
@@ -712,7 +712,7 @@ namespace syntax.ObjectFx.ObjectActivator
                                     // mode requires the type's own short name to be in the list.
                                     // In both modes the type's interface and abstract flags must
                                     // equal the entry's.
-                                    var registerableTypes = exportedTypes.Where(type =>
+                                    var registerableTypes = allTypes.Where(type =>
                                          ((typeToRegister.ImplementationCheckMode == TypeImplementationCheckMode.PerImplementedInterfaces && typeToRegister.IncludedImplementations != null) ? HasAllInterfaces(type, includedImplementations) : includedImplementations.Contains(type.Name))
                                             && type.IsInterface.Equals(typeToRegister.IsInterface)
                                             && type.IsAbstract.Equals(typeToRegister.IsAbstract)).ToList();
